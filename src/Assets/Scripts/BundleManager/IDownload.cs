@@ -1,0 +1,13 @@
+namespace CoreEngine.BundleManager
+{
+    public enum DownloadState
+    {
+        None,
+        Initialized,
+        Started,
+        Cached,
+        Completed,
+        Stopped,
+        Failed,
+    }
+}
