@@ -9,5 +9,6 @@ namespace CoreEngine.BundleManager
         Completed,
         Stopped,
         Failed,
+        Uncached,
     }
 }

@@ -142,7 +142,7 @@ namespace CoreEngine.BundleManager
 		{
 			get
 			{
-				if (mBundleLocation == ServerConfig.BundleLocation.Persistent)
+				if (mBundleLocation == ServerConfig.BundleLocation.URL)
 					return true;
 				if (Application.isEditor)
 					return false;
