@@ -326,7 +326,8 @@ namespace CoreEngine.BundleManager
 			}
 			else if (download.CurrentState == DownloadState.Completed)
 			{
-				onDownloadFinished(download);
+				if (onDownloadFinished != null)
+					onDownloadFinished(download);
 				return download;
 			}
 
@@ -507,7 +508,7 @@ namespace CoreEngine.BundleManager
 		{
 			foreach (var pendingDl in mPendingDownloads)
 			{
-				if (pendingDl.Key >= priority)
+				if (pendingDl.Key <= priority)
 					continue;
 
 				foreach (var download in pendingDl.Value)

@@ -123,6 +123,7 @@ namespace CoreEngine.BundleManager
             if (mOnBeginCallbacks.ContainsKey(fileName))
             {
                 mOnBeginCallbacks[fileName](downloadHandler);
+                mOnBeginCallbacks.Remove(fileName);
             }
         }
 
