@@ -62,16 +62,26 @@ namespace Tests
         }
 
         [Fact]
-        public void MissingBundleFileFailsWithCustomError()
+        public void MissingBundleFileIsRetriedThenFailsWithCustomError()
         {
             using (var scene = new Scene())
             {
-                string source = scene.Source("a", 2, "words@1.0.0:greeting");
-                File.Delete(source + "Text/words.unity3d");
+                string source = scene.Source("a", 2, "words@1.0.0:greeting", "ghost@1.0.0:x");
+                File.Delete(source + "Text/ghost.unity3d");
+                File.Move(source + "Text/words.unity3d", source + "words.zip");
                 scene.Start(Scene.Url(source));
 
-                Assert.Equal(DownloadState.Failed, Scene.Fetch("words").CurrentState);
-                Assert.Contains("error words Custom", scene.Calls);
+                Assert.Equal(DownloadState.Failed, Scene.Fetch("ghost").CurrentState);
+                Assert.Contains("error ghost Custom", scene.Calls);
+
+                // The file is back after the first attempt failed: the retry completes.
+                bool finished = false;
+                var words = DownloadManager.FetchAssetBundle("words", dl => finished = true);
+                Assert.True(Scene.Frames(() => words.IsStarted));
+                System.Threading.Thread.Sleep(100);
+                File.Move(source + "words.zip", source + "Text/words.unity3d");
+                Assert.True(Scene.Frames(() => finished));
+                Assert.Equal(DownloadState.Completed, words.CurrentState);
             }
         }
 
