@@ -193,6 +193,21 @@ namespace Tests
         }
 
         [Fact]
+        public void FileSourceMadeLaterIsReadOnRefresh()
+        {
+            using (var scene = new Scene())
+            {
+                scene.Start(Scene.Url(scene.Root + "late/"));
+                Assert.Null(DownloadManager.GetFileUrl("readme"));
+                scene.Source("late", 2);
+
+                scene.Files.RefreshMissingSources();
+
+                Assert.True(Scene.Frames(() => DownloadManager.GetFileUrl("readme") != null));
+            }
+        }
+
+        [Fact]
         public void PlatformWithoutConfigFailsStart()
         {
             using (var scene = new Scene())

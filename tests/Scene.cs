@@ -23,6 +23,7 @@ namespace Tests
         internal ServerConfig Config;
         internal GameObject GameObject;
         internal DownloadStrategy Strategy;
+        internal FileDownloadManager Files;
         private ServerConfig.BundleSourceEntry[] mSources;
 
         internal Scene()
@@ -105,7 +106,8 @@ namespace Tests
             Strategy = GameObject.AddComponent<DownloadStrategy>();
             SceneFields.Set(Strategy, "mServerConfig", Config);
             SceneFields.Set(Strategy, "mRawBundleMethods", ScriptableObject.CreateInstance<UnityRawBundleMethods>());
-            SceneFields.Set(GameObject.AddComponent<FileDownloadManager>(), "mServerConfig", Config);
+            Files = GameObject.AddComponent<FileDownloadManager>();
+            SceneFields.Set(Files, "mServerConfig", Config);
             GameObject.AddComponent<DownlodAssetLoader>();
             return this;
         }
