@@ -94,7 +94,7 @@ namespace Tests
 
                 DownloadManager.AssetBundleUnloadEvent -= onUnload;
                 Assert.Equal(DownloadState.Cached, DownloadManager.GetDownloadState("words"));
-                Assert.Contains("words", unloaded);
+                Assert.Equal(new[] { "words" }, unloaded);
                 Assert.Contains("unloaded words", scene.Calls);
             }
         }

@@ -288,7 +288,6 @@ namespace CoreEngine.BundleManager
 		public void Unload()
 		{
 			Bundle.Unload(false);
-			UnloadSelf();
 		}
 
 		public void MarkAsUsed()
