@@ -4,7 +4,6 @@ using System.IO;
 using CoreEngine.BundleManager;
 using UnityEngine;
 using Xunit;
-using Object = UnityEngine.Object;
 
 namespace Tests
 {
