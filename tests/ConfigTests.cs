@@ -19,9 +19,10 @@ namespace Tests
             Assert.Equal("http://127.0.0.1/", config["Server"]);
             Assert.Equal(string.Empty, config["Missing"]);
 
-            var settings = config.mSettings as ScriptableStringDictionary;
+            // As Unity saves and loads the asset, through the interface.
+            var settings = (ISerializationCallbackReceiver)config.mSettings;
             settings.OnBeforeSerialize();
-            settings.Clear();
+            config.mSettings.Clear();
             settings.OnAfterDeserialize();
             Assert.Equal("http://127.0.0.1/", config["Server"]);
         }

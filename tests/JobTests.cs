@@ -90,6 +90,7 @@ namespace Tests
                 Scene.Fetch("words");
 
                 DownloadManager.UnloadAssetBundle("words");
+                DownloadManager.UnloadAssetBundle("words"); // Cached, not loaded: nothing to unload.
 
                 DownloadManager.AssetBundleUnloadEvent -= onUnload;
                 Assert.Equal(DownloadState.Cached, DownloadManager.GetDownloadState("words"));
@@ -153,10 +154,13 @@ namespace Tests
                 string source = scene.Source("a", 2);
                 scene.Start(Scene.Url(source));
                 string path = null;
+                string second = null;
 
                 DownloadManager.DownloadFile("readme", "files", null, written => path = written);
+                DownloadManager.DownloadFile("readme", "files", null, written => second = written);
 
-                Assert.True(Scene.Frames(() => path != null));
+                Assert.True(Scene.Frames(() => path != null && second != null));
+                Assert.Equal(path, second);
                 Assert.Equal(Path.Combine(Application.temporaryCachePath, "files", "readme.txt"), path);
                 Assert.Equal("readme of a", File.ReadAllText(path));
                 Assert.Equal("file://" + source + "docs/readme.txt", DownloadManager.GetFileUrl("readme"));

@@ -58,6 +58,27 @@ namespace Tests
 
                 DownloadManager.FetchAssetBundle("d", null, 0, true);
                 Assert.Equal(DownloadState.Stopped, b.CurrentState);
+
+                // The stopped download's coroutine is gone: b starts again once d is done, and every thread is given back.
+                Caching.ready = true;
+                Assert.True(Scene.Frames(() => a.IsCompleted && b.IsCompleted));
+                Assert.Equal(0, scene.Strategy.CurrentSimultaniousThread);
+            }
+            using (var scene = new Scene())
+            {
+                scene.Start(Scene.Url(scene.Source("a", 2, "a@1.0.0:x", "b@1.0.0:x")));
+                var a = DownloadManager.FetchAssetBundle("a", null, 1);
+                FrameLoop.RunFrame();
+                Assert.Equal(DownloadState.Started, a.CurrentState); // Waits for its request.
+                var errors = new StringWriter();
+                var stderr = Console.Error;
+                Console.SetError(errors);
+
+                DownloadManager.FetchAssetBundle("b", null, 0, true);
+                Assert.True(Scene.Frames(() => a.IsCompleted));
+                Console.SetError(stderr);
+
+                Assert.Equal(string.Empty, errors.ToString());
             }
         }
 
@@ -180,14 +201,14 @@ namespace Tests
                 string existing = Path.Combine(Application.temporaryCachePath, "files", "readme.txt");
                 Directory.CreateDirectory(Path.GetDirectoryName(existing));
                 File.WriteAllText(existing, "kept");
-                var begun = new List<FileDownload>();
+                var calls = new List<string>();
                 for (int i = 0; i < 2; i++)
                 {
                     path = null;
-                    DownloadManager.DownloadFile("readme", "files", begun.Add, written => path = written);
+                    DownloadManager.DownloadFile("readme", "files", fileDownload => calls.Add("begin"), written => { calls.Add("end"); path = written; });
                     Assert.True(Scene.Frames(() => path != null));
                 }
-                Assert.Equal(2, begun.Count);
+                Assert.Equal(new[] { "begin", "end", "begin", "end" }, calls);
                 Assert.Equal("kept", File.ReadAllText(path));
             }
         }

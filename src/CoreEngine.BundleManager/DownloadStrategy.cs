@@ -717,21 +717,24 @@ namespace CoreEngine.BundleManager
 				// We immediately update the version info so that it's saved next time we call this method.
 				mCachedVersions[download.ID] = new KeyValuePair<string, BundleVersion>(download.Url, download.Version);
 			}
+			// Copied here on the main thread, which changes the known bundles.
+			var knownVersions = KnownBundles;
 			if (Application.platform == RuntimePlatform.IPhonePlayer)
 			{
 				// Not sure why, but we cannot write to the file from a background thread, so file a request on the main thread.
-				WriteCachedVersionFile(cachedVersionFile);
+				WriteCachedVersionFile(cachedVersionFile, knownVersions);
 			}
 			else
 			{
 				// Write version info change in a background thread, since this doesn't have to be completed by the time the bundle is mounted.
-				ThreadPool.QueueUserWorkItem(state => WriteCachedVersionFile(cachedVersionFile));
+				ThreadPool.QueueUserWorkItem(state => WriteCachedVersionFile(cachedVersionFile, knownVersions));
 			}
 		}
 
 		/// <summary>Write the cached version info to a file.</summary>
 		/// <param name="cachedVersionFile">File path for file to write to.</param>
-		private void WriteCachedVersionFile(string cachedVersionFile)
+		/// <param name="knownVersions">Known bundles, copied on the main thread.</param>
+		private void WriteCachedVersionFile(string cachedVersionFile, IDictionary<string, IDownload> knownVersions)
 		{
 			lock (mCachedVersions)
 			{
@@ -747,7 +750,6 @@ namespace CoreEngine.BundleManager
 						writer.Write(kvp.Value);
 					}
 
-					var knownVersions = KnownBundles;
 					writer.Write(knownVersions.Count);
 					foreach (var kvp in knownVersions)
 					{

@@ -50,6 +50,11 @@ namespace UnityEngine
         {
             return FrameLoop.Start(this, routine);
         }
+
+        public void StopCoroutine(Coroutine routine)
+        {
+            routine.mDone = true;
+        }
     }
 
     public sealed class GameObject : Object

@@ -119,12 +119,12 @@ namespace CoreEngine.BundleManager
         public void LoadAsync(string fileName, string destinationSubFolder = "")
         {
             var downloadHandler = new FileDownload(this);
-            StartCoroutine(downloadHandler.Download(fileName, destinationSubFolder));
             if (mOnBeginCallbacks.ContainsKey(fileName))
             {
                 mOnBeginCallbacks[fileName](downloadHandler);
                 mOnBeginCallbacks.Remove(fileName);
             }
+            StartCoroutine(downloadHandler.Download(fileName, destinationSubFolder));
         }
 
         /// <summary>
@@ -134,7 +134,9 @@ namespace CoreEngine.BundleManager
         /// <param name="callback">The action!</param>
         public void RegisterOnDownloadBegin(string fileName, Action<FileDownload> callback)
         {
-            mOnBeginCallbacks.Add(fileName, callback);
+            Action<FileDownload> registered;
+            mOnBeginCallbacks.TryGetValue(fileName, out registered);
+            mOnBeginCallbacks[fileName] = registered + callback;
         }
 
         /// <summary>
@@ -144,7 +146,9 @@ namespace CoreEngine.BundleManager
         /// <param name="callback">The action!</param>
         public void RegisterOnDownloadCompleted(string fileName, Action<string> callback)
         {
-            mOnFinishedCallbacks.Add(fileName, callback);
+            Action<string> registered;
+            mOnFinishedCallbacks.TryGetValue(fileName, out registered);
+            mOnFinishedCallbacks[fileName] = registered + callback;
         }
 
         /// <summary>

@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace CoreEngine.BundleManager
 {
-    public class ScriptableStringDictionary : ScriptableObject, IDictionary<string, string>
+    public class ScriptableStringDictionary : ScriptableObject, IDictionary<string, string>, ISerializationCallbackReceiver
     {
         [SerializeField]
         internal List<KVPairEntry> mEntries = new List<KVPairEntry>();

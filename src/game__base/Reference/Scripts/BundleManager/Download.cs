@@ -206,6 +206,7 @@ namespace CoreEngine.BundleManager
 		}
 
 		private RawDownloader mRequest;
+		private Coroutine mLoadCoroutine;
 
 		private AssetBundle mLocalAssetBundle;
 		private IAssetBundle mAssetBundle;
@@ -259,7 +260,7 @@ namespace CoreEngine.BundleManager
 			CurrentState = DownloadState.Started;
 
 			if (UseUrlBundles)
-				mOwner.StartCoroutine(LoadAndCacheAsset());
+				mLoadCoroutine = mOwner.StartCoroutine(LoadAndCacheAsset());
 			else
 				LoadLocalAsset();
 		}
@@ -268,6 +269,8 @@ namespace CoreEngine.BundleManager
 		{
 			mOwner.CurrentSimultaniousThread--;
 			CurrentState = DownloadState.Stopped;
+			if (mLoadCoroutine != null)
+				mOwner.StopCoroutine(mLoadCoroutine);
 			if (mRequest != null)
 				mRequest.Dispose();
 			mRequest = null;
@@ -287,7 +290,8 @@ namespace CoreEngine.BundleManager
 
 		public void Unload()
 		{
-			Bundle.Unload(false);
+			if (Bundle != null)
+				Bundle.Unload(false);
 		}
 
 		public void MarkAsUsed()
@@ -331,7 +335,7 @@ namespace CoreEngine.BundleManager
 		private void RetryDownload()
 		{
 			mTries++;
-			mOwner.StartCoroutine(LoadAndCacheAsset());
+			mLoadCoroutine = mOwner.StartCoroutine(LoadAndCacheAsset());
 			CurrentState = DownloadState.Started;
 		}
 
