@@ -110,29 +110,29 @@ namespace CoreEngine.BundleManager
                             }
                             break;
                         case BundleLocation.Bundled:
-							string newE = Substitute(e.mPath);
+							string path = Substitute(e.mPath);
                             // Some platform do not offer access through 
                             // directories the local bundles on the device.
                             if (UseUrlLocalBundles)
                             {
-                                if (CheckAndroidLocalPath(newE))
+                                if (CheckAndroidLocalPath(path))
                                 {
                                     outputUrls.Add(new LocationInfo
                                     {
                                         mLocation = e.mLocation,
-                                        mPath = newE,
+                                        mPath = path,
                                         mPrecision = BundleVersion.Precision.Minor
                                     });
                                 }
                             }
                             else
                             {
-                                if (Directory.Exists(newE))
+                                if (Directory.Exists(path))
                                 {
                                     outputUrls.Add(new LocationInfo
                                     {
                                         mLocation = e.mLocation,
-                                        mPath = string.Format("file:///{0}", newE),
+                                        mPath = string.Format("file:///{0}", path),
                                         mPrecision = BundleVersion.Precision.Minor
                                     });
                                 }
