@@ -144,11 +144,11 @@ namespace CoreEngine.BundleManager
 			return GetDownloadByName(bundleName).CurrentState;
 		}
 
-		public static IDownload FetchAssetBundle(string bundleName, Action<IDownload> onDownloadFinished = null, int downloadPriority = 0, bool stopLowerPirority = false)
+		public static IDownload FetchAssetBundle(string bundleName, Action<IDownload> onDownloadFinished = null, int downloadPriority = 0, bool stopLowerPriority = false)
 		{
 			foreach (var strategy in Instance.mDownloadStrategies)
 			{
-				var result = strategy.FetchAssetBundle(bundleName, onDownloadFinished, downloadPriority, stopLowerPirority);
+				var result = strategy.FetchAssetBundle(bundleName, onDownloadFinished, downloadPriority, stopLowerPriority);
 				if (result != null) return result;
 			}
 			return NullDownload.Instance;

@@ -52,6 +52,6 @@ namespace CoreEngine.BundleManager
 		/// is finished.
 		/// </summary>
 		IDownload FetchAssetBundle(string bundleName, Action<IDownload> onDownloadFinished, 
-			int downloadPriority, bool stopLowerPirority);
+			int downloadPriority, bool stopLowerPriority);
     }
 }
