@@ -595,7 +595,7 @@ namespace CoreEngine.BundleManager
 				if (mUncachedDownloads.ContainsKey(bundleName))
 				{
 					// This bundle is in local cache and also in the remote bundle index; make the IDownload keep track of the local file size.
-					data.Size = (long) mUncachedDownloads[bundleName].TotalBytes;
+					data.Size = mUncachedDownloads[bundleName].TotalBytes;
 				}
 				mKnownDownloads[kvp.Key] = new Download(data, url, this, ServerConfig.BundleLocation.URL, Monitor, null, DownloadState.None);
 			}

@@ -200,8 +200,7 @@ namespace CoreEngine.BundleManager
             {
                 if (Application.isEditor && UseSpecificBundlesInEditor)
                 {
-                    var overrideIndex = PlatformOverrideIndex;
-                    return mValidPlatforms[overrideIndex];
+                    return mValidPlatforms[PlatformOverrideIndex];
                 }
 
                 return GetConfigForTarget(Application.platform);
