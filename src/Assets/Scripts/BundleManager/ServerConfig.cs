@@ -151,7 +151,7 @@ namespace CoreEngine.BundleManager
                 return true;
             }
             
-            WWW www = new WWW(path + "BundleData.json");
+            WWW www = new WWW(path + DownloadStrategy.BundleDataFileName);
             for (int i = 0; i < WWWDelayInMS; i += 10)
             {
                 if (www.isDone) break;
