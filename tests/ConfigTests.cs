@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Jobs 10 to 12: ServerConfig's sources and settings, bundle versions, coroutine values.</summary>
+    /// <summary>ServerConfig's sources and settings, bundle versions, coroutine values.</summary>
     public class ConfigTests
     {
         [Fact]

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>One short test a job of ../shared/JOBS.md, jobs 1 to 9.</summary>
+    /// <summary>One short test for each thing a game does with the bundle manager.</summary>
     public class JobTests
     {
         [Fact]
